@@ -1,0 +1,12 @@
+namespace Branedor.Sulfur.ContentLib.Registry
+{
+    /// <summary>
+    /// Phases in declaration order; SelfCheck.Run acts only when Sealed.
+    /// </summary>
+    internal enum RegistryPhase
+    {
+        Declaring,
+        Bootstrapping,
+        Sealed,
+    }
+}
