@@ -66,7 +66,6 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             Add(kindAndOwner, "postfix", patches.Postfixes);
             Add(kindAndOwner, "transpiler", patches.Transpilers);
             Add(kindAndOwner, "finalizer", patches.Finalizers);
-            Add(kindAndOwner, "IL manipulator", patches.ILManipulators);
 
             // Checked separately, because Classify skips the library's own entries and cannot
             // notice their absence.

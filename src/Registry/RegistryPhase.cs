@@ -5,7 +5,7 @@ namespace Branedor.Sulfur.ContentLib.Registry
     /// </summary>
     internal enum RegistryPhase
     {
-        Declaring,
+        Open,
         Bootstrapping,
         Sealed,
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.UI;
+using Branedor.Sulfur.ContentLib.Registry;
 using UnityEngine;
 
 namespace Branedor.Sulfur.ContentLib.Saves

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
-using PerfectRandom.Sulfur.Core.Units.ShopKeeper;
+using PerfectRandom.Sulfur.Core.Units;
 
 namespace Branedor.Sulfur.ContentLib.Saves
 {

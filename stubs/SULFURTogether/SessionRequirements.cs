@@ -1,0 +1,91 @@
+// Stand-in for the co-op mod: a BepInEx plugin that keeps the session requirements other mods register with it.
+using System;
+using System.Collections.Generic;
+using BepInEx;
+using BepInEx.Logging;
+
+namespace SULFURTogether
+{
+    [BepInPlugin("com.branedor.sulfur.together", "SULFUR Together", "1.0.0")]
+    public sealed class SulfurTogetherPlugin : BaseUnityPlugin
+    {
+    }
+}
+
+namespace SULFURTogether.Api
+{
+    public enum SessionRequirementTier
+    {
+        Optional,
+        Recommended,
+        Required,
+    }
+
+    /// <summary>A range of ids that a requirement claims for its own.</summary>
+    public sealed class SessionIdClaim
+    {
+        private SessionIdClaim(string kind, ushort first, ushort last)
+        {
+            Kind = kind;
+            First = first;
+            Last = last;
+        }
+
+        public string Kind { get; }
+
+        public ushort First { get; }
+
+        public ushort Last { get; }
+
+        public static SessionIdClaim Items(ushort first, ushort last) => new SessionIdClaim("items", first, last);
+    }
+
+    public sealed class SessionRequirement
+    {
+        internal SessionRequirement(string id, SessionRequirementTier tier, string displayName, Func<string> digest, SessionIdClaim[] claims)
+        {
+            Id = id;
+            Tier = tier;
+            DisplayName = displayName;
+            Digest = digest;
+            Claims = claims ?? new SessionIdClaim[0];
+        }
+
+        public string Id { get; }
+
+        public SessionRequirementTier Tier { get; }
+
+        public string DisplayName { get; }
+
+        /// <summary>Asked whenever a session compares peers.</summary>
+        public Func<string> Digest { get; }
+
+        public IReadOnlyList<SessionIdClaim> Claims { get; }
+    }
+
+    public static class NetSessionRequirements
+    {
+        public const int ApiVersion = 1;
+
+        private static readonly ManualLogSource Log = Logger.CreateLogSource("SULFUR Together");
+        private static readonly List<SessionRequirement> Requirements = new List<SessionRequirement>();
+
+        public static IReadOnlyList<SessionRequirement> Registered => Requirements;
+
+        /// <summary>False, with a "[SessionReq] refused" line, for an empty id or one already registered.</summary>
+        public static bool Register(string id, SessionRequirementTier tier, string displayName, Func<string> digest, SessionIdClaim[] claims)
+        {
+            string refused = string.IsNullOrEmpty(id) ? "the id is empty"
+                : Requirements.Exists(r => r.Id == id) ? "'" + id + "' is already registered"
+                : null;
+            if (refused != null)
+            {
+                Log.LogWarning("[SessionReq] refused: " + refused);
+                return false;
+            }
+            Requirements.Add(new SessionRequirement(id, tier, displayName, digest, claims));
+            Log.LogInfo("[SessionReq] registered '" + id + "' (" + tier + ")");
+            return true;
+        }
+    }
+}
