@@ -100,14 +100,16 @@ namespace PerfectRandom.Sulfur.Core
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void WriteToDisk(SulfurSaveState data, Action<SaveResults> onCompleted)
         {
-            onCompleted?.Invoke(Write(data, PathOf(data.slotIndex, false)));
+            SaveResults result = Write(data, PathOf(data.slotIndex, false));
+            onCompleted?.Invoke(result);
         }
 
         /// <summary>Writes the active state as its slot's backup.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SaveBackupOfActive(Action<SaveResults> onCompleted)
         {
-            onCompleted?.Invoke(Write(active, PathOf(active.slotIndex, true)));
+            SaveResults result = Write(active, PathOf(active.slotIndex, true));
+            onCompleted?.Invoke(result);
         }
 
         private static SaveResults Write(SulfurSaveState state, string path)
