@@ -13,15 +13,9 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
-            this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
-
-        public string Name { get; }
-
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -36,13 +30,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 
     public sealed class PluginInfo
@@ -62,12 +50,9 @@ namespace BepInEx
             var metadata = (BepInPlugin)GetType().GetCustomAttributes(typeof(BepInPlugin), false)[0];
             Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info);
             Info = info;
-            Logger = Logging.Logger.CreateLogSource(metadata.Name);
         }
 
         public PluginInfo Info { get; }
-
-        protected Logging.ManualLogSource Logger { get; }
     }
 }
 

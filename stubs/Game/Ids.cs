@@ -52,8 +52,6 @@ namespace PerfectRandom.Sulfur.Core
     [Serializable]
     public struct RecipeId
     {
-        public static readonly RecipeId None = default(RecipeId);
-
         public ushort value;
 
         public RecipeId(ushort value)

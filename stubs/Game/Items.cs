@@ -37,10 +37,6 @@ namespace PerfectRandom.Sulfur.Core.Items
     public enum CaliberTypes
     {
         None,
-        Light,
-        Medium,
-        Heavy,
-        Shells,
     }
 
     [Serializable]
@@ -93,8 +89,6 @@ namespace PerfectRandom.Sulfur.Core.Stats
     [Serializable]
     public class ItemAttributeData
     {
-        public string attribute;
-        public float value;
     }
 
     [Serializable]

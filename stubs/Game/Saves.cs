@@ -47,7 +47,6 @@ namespace PerfectRandom.Sulfur.Core
     public class QuestRequirement
     {
         public ItemId ItemId;
-        public int quantity;
     }
 
     [Serializable]

@@ -8,8 +8,7 @@ namespace PerfectRandom.Sulfur.Core.UI
 {
     public enum UISounds
     {
-        None,
-        Error,
+        Error = 1,
     }
 
     public class UIManager : StaticInstance<UIManager>
@@ -31,7 +30,6 @@ namespace PerfectRandom.Sulfur.Core.UI
 
     public class InventoryItem
     {
-        public InventoryData data;
         public ItemDefinition itemDefinition;
     }
 
@@ -71,7 +69,7 @@ namespace PerfectRandom.Sulfur.Core.UI
             int x = data.position[0], y = data.position[1];
             if (!IsFree(x, y, data.xSize, data.ySize))
                 throw new InvalidOperationException("no room at (" + x + ", " + y + ")");
-            var item = new InventoryItem { data = data, itemDefinition = AssetAccess.GetAsset(data.id) };
+            var item = new InventoryItem { itemDefinition = AssetAccess.GetAsset(data.id) };
             if (item.itemDefinition == null)
                 throw new NullReferenceException("item " + data.id.value + " has no definition");
             for (int dx = 0; dx < data.xSize; dx++)

@@ -24,29 +24,25 @@ namespace SULFURTogether.Api
     /// <summary>A range of ids that a requirement claims for its own.</summary>
     public sealed class SessionIdClaim
     {
-        private SessionIdClaim(string kind, ushort first, ushort last)
+        private SessionIdClaim(ushort first, ushort last)
         {
-            Kind = kind;
             First = first;
             Last = last;
         }
-
-        public string Kind { get; }
 
         public ushort First { get; }
 
         public ushort Last { get; }
 
-        public static SessionIdClaim Items(ushort first, ushort last) => new SessionIdClaim("items", first, last);
+        public static SessionIdClaim Items(ushort first, ushort last) => new SessionIdClaim(first, last);
     }
 
     public sealed class SessionRequirement
     {
-        internal SessionRequirement(string id, SessionRequirementTier tier, string displayName, Func<string> digest, SessionIdClaim[] claims)
+        internal SessionRequirement(string id, SessionRequirementTier tier, Func<string> digest, SessionIdClaim[] claims)
         {
             Id = id;
             Tier = tier;
-            DisplayName = displayName;
             Digest = digest;
             Claims = claims ?? new SessionIdClaim[0];
         }
@@ -54,8 +50,6 @@ namespace SULFURTogether.Api
         public string Id { get; }
 
         public SessionRequirementTier Tier { get; }
-
-        public string DisplayName { get; }
 
         /// <summary>Asked whenever a session compares peers.</summary>
         public Func<string> Digest { get; }
@@ -83,7 +77,7 @@ namespace SULFURTogether.Api
                 Log.LogWarning("[SessionReq] refused: " + refused);
                 return false;
             }
-            Requirements.Add(new SessionRequirement(id, tier, displayName, digest, claims));
+            Requirements.Add(new SessionRequirement(id, tier, digest, claims));
             Log.LogInfo("[SessionReq] registered '" + id + "' (" + tier + ")");
             return true;
         }

@@ -4,21 +4,17 @@ namespace UnityEngine
     public enum TextureFormat
     {
         Alpha8 = 1,
-        RGB24 = 3,
         RGBA32 = 4,
     }
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear,
+        Bilinear = 1,
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
-        Clamp,
+        Clamp = 1,
     }
 
     public class Texture : Object
@@ -37,10 +33,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Reinitialize(width, height);
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; private set; }
 
         public bool Reinitialize(int width, int height)
         {
@@ -60,27 +53,17 @@ namespace UnityEngine
 
         public Rect rect { get; private set; }
 
-        public Vector2 pivot { get; private set; }
-
-        public float pixelsPerUnit { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            => new Sprite { texture = texture, rect = rect };
     }
 
     public struct Rect
     {
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
             this.width = width;
             this.height = height;
         }
-
-        public float x { get; set; }
-
-        public float y { get; set; }
 
         public float width { get; set; }
 
@@ -89,13 +72,8 @@ namespace UnityEngine
 
     public struct Vector2
     {
-        public float x;
-        public float y;
-
         public Vector2(float x, float y)
         {
-            this.x = x;
-            this.y = y;
         }
     }
 

@@ -71,8 +71,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object x, Object y) => !(x == y);
 
-        public static implicit operator bool(Object exists) => !IsNull(exists);
-
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
 
         public override int GetHashCode() => _id;
@@ -81,14 +79,6 @@ namespace UnityEngine
     }
 
     public class ScriptableObject : Object
-    {
-    }
-
-    public class Component : Object
-    {
-    }
-
-    public class Behaviour : Component
     {
     }
 
@@ -102,7 +92,7 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Object
     {
         private static readonly List<Coroutine> Running = new List<Coroutine>();
 

@@ -21,9 +21,6 @@ namespace UnityEngine.TextCore.LowLevel
 {
     public enum GlyphRenderMode
     {
-        SMOOTH = 4117,
-        RASTER = 4118,
-        SDF = 4134,
         SDFAA = 4165,
     }
 }
@@ -39,8 +36,6 @@ namespace TMPro
         public Material material { get; set; }
 
         public Texture2D atlasTexture { get; set; }
-
-        public GlyphRenderMode atlasRenderMode { get; set; }
 
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; }
 
@@ -64,7 +59,6 @@ namespace TMPro
                 name = Path.GetFileNameWithoutExtension(fontFilePath),
                 faceInfo = new FaceInfo { pointSize = samplingPointSize },
                 atlasPadding = atlasPadding,
-                atlasRenderMode = renderMode,
                 atlasTexture = new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false),
                 material = new Material(),
             };
