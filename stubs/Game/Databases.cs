@@ -115,11 +115,7 @@ namespace PerfectRandom.Sulfur.Core
         {
             byName.Clear();
             foreach (RecipeData recipe in recipes)
-            {
-                if (recipe.itemsNeeded == null)
-                    throw new InvalidOperationException("recipe '" + recipe.name + "' has no ingredient list");
                 byName.Add(recipe.name, recipe);
-            }
         }
     }
 
@@ -139,7 +135,7 @@ namespace PerfectRandom.Sulfur.Core
         }
 
         public static string GetText(string languageCode, string term)
-            => term != null && Texts.TryGetValue(languageCode, out Dictionary<string, string> terms)
+            => Texts.TryGetValue(languageCode, out Dictionary<string, string> terms)
                 && terms.TryGetValue(term, out string text) ? text : null;
     }
 

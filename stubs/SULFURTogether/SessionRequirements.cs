@@ -44,7 +44,7 @@ namespace SULFURTogether.Api
             Id = id;
             Tier = tier;
             Digest = digest;
-            Claims = claims ?? new SessionIdClaim[0];
+            Claims = claims;
         }
 
         public string Id { get; }

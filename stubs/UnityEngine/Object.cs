@@ -74,8 +74,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
 
         public override int GetHashCode() => _id;
-
-        public override string ToString() => name;
     }
 
     public class ScriptableObject : Object

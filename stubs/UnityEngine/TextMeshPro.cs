@@ -56,7 +56,6 @@ namespace TMPro
                 return null;
             return new TMP_FontAsset
             {
-                name = Path.GetFileNameWithoutExtension(fontFilePath),
                 faceInfo = new FaceInfo { pointSize = samplingPointSize },
                 atlasPadding = atlasPadding,
                 atlasTexture = new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false),
