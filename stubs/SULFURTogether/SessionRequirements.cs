@@ -6,7 +6,7 @@ using BepInEx.Logging;
 
 namespace SULFURTogether
 {
-    [BepInPlugin("com.branedor.sulfur.together", "SULFUR Together", "1.0.0")]
+    [BepInPlugin("com.branedor.sulfur.together", "Co-op mod", "1.0.0")]
     public sealed class SulfurTogetherPlugin : BaseUnityPlugin
     {
     }
@@ -61,7 +61,7 @@ namespace SULFURTogether.Api
     {
         public const int ApiVersion = 1;
 
-        private static readonly ManualLogSource Log = Logger.CreateLogSource("SULFUR Together");
+        private static readonly ManualLogSource Log = Logger.CreateLogSource("Co-op mod");
         private static readonly List<SessionRequirement> Requirements = new List<SessionRequirement>();
 
         public static IReadOnlyList<SessionRequirement> Registered => Requirements;
