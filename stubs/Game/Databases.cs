@@ -125,7 +125,7 @@ namespace PerfectRandom.Sulfur.Core
         private static readonly Dictionary<string, Dictionary<string, string>> Texts =
             new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
 
-        public static string CurrentLanguage { get; set; } = "en";
+        public static string CurrentLanguage { get; } = "en";
 
         public static void SetText(string languageCode, string term, string text)
         {

@@ -16,9 +16,7 @@ namespace SULFURTogether.Api
 {
     public enum SessionRequirementTier
     {
-        Optional,
-        Recommended,
-        Required,
+        Required = 2,
     }
 
     /// <summary>A range of ids that a requirement claims for its own.</summary>
