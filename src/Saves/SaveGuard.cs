@@ -118,7 +118,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
         /// <summary>
         /// The write decision as data, so it can be tested without a game. Priority order:
         /// <list type="number">
-        /// <item><see cref="SaveStateStatus.Blocked"/> always wins: a flagged active state can never
+        /// <item><see cref="SaveStateStatus.Blocked"/> always wins: a flagged state, active or not, can never
         /// be stamped or rewritten, and refusing it is the only way out.</item>
         /// <item>Otherwise, while the library is neither sealed nor faulted, the write passes
         /// unchanged.</item>
@@ -137,9 +137,6 @@ namespace Branedor.Sulfur.ContentLib.Saves
 
             if (status == SaveStateStatus.Blocked)
             {
-                // A blocked state that is not the active save is let through.
-                if (!isActive)
-                    return WriteDecision.Pass;
                 reason = blockedReason;
                 return WriteDecision.Refuse;
             }

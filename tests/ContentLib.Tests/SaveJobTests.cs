@@ -124,8 +124,12 @@ namespace ContentLib.Tests
 
             // An invalid map blocks the save for the session.
             WriteFile(new SulfurSaveState { slotIndex = 2, PLAYER_RECORDS = new SerializableDictionary<string, int> { ["contentlib|v1|item|test.mod:blade"] = 33001 } });
-            SulfurSaveState.active = Read(2, false);
+            SulfurSaveState blocked = Read(2, false);
             Assert.True(Logged("SAVE PROTECTED: slot 2 could not be normalized: the save's content map is invalid: the checksum record is missing"));
+            // Blocked while it is not the active save: its write is refused all the same.
+            SulfurSaveState.WriteToDisk(blocked, r => result = r);
+            Assert.Equal(SaveResults.Error, result);
+            SulfurSaveState.active = blocked;
             SulfurSaveState.SaveBackupOfActive(r => result = r);
             Assert.Equal(SaveResults.Error, result);
             Assert.False(File.Exists(SulfurSaveState.PathOf(2, true)));

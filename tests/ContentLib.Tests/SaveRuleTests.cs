@@ -148,7 +148,7 @@ namespace ContentLib.Tests
                 => SaveGuard.DecideWrite(state, isSealed, faulted, "why", status, "blocked why", active, Live, out _);
 
             Assert.Equal(WriteDecision.Refuse, Decide(plain, false, false, SaveStateStatus.Blocked, active: true));
-            Assert.Equal(WriteDecision.Pass, Decide(holding, true, true, SaveStateStatus.Blocked));
+            Assert.Equal(WriteDecision.Refuse, Decide(holding, true, true, SaveStateStatus.Blocked));
             Assert.Equal(WriteDecision.Pass, Decide(holding, false, false, SaveStateStatus.PassedThrough));
             Assert.Equal(WriteDecision.Refuse, Decide(holding, false, true, SaveStateStatus.Normalized));
             Assert.Equal(WriteDecision.Pass, Decide(plain, true, true, null));
