@@ -73,7 +73,6 @@ namespace Branedor.Sulfur.ContentLib.Saves
                     LibraryState.FaultReason,
                     known ? status : (SaveStateStatus?)null,
                     blockedReason,
-                    state == SulfurSaveState.active,
                     LibraryState.Tables?.LiveItemNumbers,
                     out string? reason);
                 switch (decision)
@@ -131,7 +130,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
         /// </list>
         /// </summary>
         internal static WriteDecision DecideWrite(SulfurSaveState state, bool isSealed, bool isFaulted, string? faultReason,
-            SaveStateStatus? status, string? blockedReason, bool isActive, IReadOnlyDictionary<string, ushort>? live, out string? reason)
+            SaveStateStatus? status, string? blockedReason, IReadOnlyDictionary<string, ushort>? live, out string? reason)
         {
             reason = null;
 

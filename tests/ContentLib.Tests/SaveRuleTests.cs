@@ -144,10 +144,10 @@ namespace ContentLib.Tests
             var holding = new SulfurSaveState { INVENTORY = new List<InventoryData> { Held(32800) } };
             var foreignMap = new SulfurSaveState { PLAYER_RECORDS = Stamped(new Dictionary<string, ushort> { ["m:a"] = 33000 }) };
             var sameMap = new SulfurSaveState { PLAYER_RECORDS = Stamped(Live) };
-            WriteDecision Decide(SulfurSaveState state, bool isSealed, bool faulted, SaveStateStatus? status, bool active = false)
-                => SaveGuard.DecideWrite(state, isSealed, faulted, "why", status, "blocked why", active, Live, out _);
+            WriteDecision Decide(SulfurSaveState state, bool isSealed, bool faulted, SaveStateStatus? status)
+                => SaveGuard.DecideWrite(state, isSealed, faulted, "why", status, "blocked why", Live, out _);
 
-            Assert.Equal(WriteDecision.Refuse, Decide(plain, false, false, SaveStateStatus.Blocked, active: true));
+            Assert.Equal(WriteDecision.Refuse, Decide(plain, false, false, SaveStateStatus.Blocked));
             Assert.Equal(WriteDecision.Refuse, Decide(holding, true, true, SaveStateStatus.Blocked));
             Assert.Equal(WriteDecision.Pass, Decide(holding, false, false, SaveStateStatus.PassedThrough));
             Assert.Equal(WriteDecision.Refuse, Decide(holding, false, true, SaveStateStatus.Normalized));
@@ -157,7 +157,7 @@ namespace ContentLib.Tests
             Assert.Equal(WriteDecision.Refuse, Decide(foreignMap, true, false, null));
             Assert.Equal(WriteDecision.Stamp, Decide(sameMap, true, false, null));
             Assert.Equal(WriteDecision.Stamp, Decide(foreignMap, true, false, SaveStateStatus.Normalized));
-            SaveGuard.DecideWrite(plain, false, false, null, SaveStateStatus.Blocked, "blocked why", true, Live, out string reason);
+            SaveGuard.DecideWrite(plain, false, false, null, SaveStateStatus.Blocked, "blocked why", Live, out string reason);
             Assert.Equal("blocked why", reason);
         }
 
