@@ -110,16 +110,15 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                 Numbering.NumberItems(declarations.Items.Select(d => d.Key), out System.Collections.Generic.List<string> itemIdsSkipped);
             foreach (string key in itemIdsSkipped)
             {
-                // 7232 is the size of the item range 32768–39999.
-                LibraryLog.Source.LogError($"Item '{key}' was not built: all {7232} item numbers are taken.");
+                LibraryLog.Source.LogError($"Item '{key}' was not built: all {Numbering.ItemCapacity} item numbers are taken.");
             }
 
             int highestListedEnchantmentId = IntegrityScan.HighestListedId(
-                enchantmentDatabase.GetRawList(), 500);
+                enchantmentDatabase.GetRawList(), Numbering.EnchantmentEndExclusive);
             // HighestListedId never returns more than 499, so this is never negative. Example:
             // highest listed 480 leaves 19 numbers, ids 481–499. Highest 499 leaves 0, and every
             // enchantment is skipped.
-            int availableEnchantmentNumbers = 499 - highestListedEnchantmentId;
+            int availableEnchantmentNumbers = Numbering.EnchantmentMaxCapacity - highestListedEnchantmentId;
             var enchantmentKeys = declarations.Enchantments.Select(d => d.Key).ToList();
             // Sorting ordinally makes the keys cut below the same on every run, whatever the
             // declaration order.
@@ -130,7 +129,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                 {
                     LibraryLog.Source.LogError(
                         $"Enchantment '{key}' was not built: only {availableEnchantmentNumbers} ids are free between the " +
-                        $"highest listed enchantment ({highestListedEnchantmentId}) and {500}.");
+                        $"highest listed enchantment ({highestListedEnchantmentId}) and {Numbering.EnchantmentEndExclusive}.");
                 }
 
                 enchantmentKeys.RemoveRange(availableEnchantmentNumbers, enchantmentKeys.Count - availableEnchantmentNumbers);
@@ -240,9 +239,9 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                 $"Content built: {tables.ItemsByKey.Count} item(s), {tables.EnchantmentsByKey.Count} enchantment(s), " +
                 $"{recipes.Count} recipe(s); " +
                 $"not built: {failedItems} item(s), {failedEnchantments} enchantment(s), {recipesSkipped} recipe(s). " +
-                $"Item range {32768}-{39999}, " +
+                $"Item range {Numbering.ItemFirst}-{Numbering.ItemEndExclusive - 1}, " +
                 (enchantmentCount > 0
-                    ? $"enchantment window {tables.EnchantmentWindowStart}-{499}."
+                    ? $"enchantment window {tables.EnchantmentWindowStart}-{Numbering.EnchantmentEndExclusive - 1}."
                     : "no enchantment window."));
 
             foreach (System.Collections.Generic.KeyValuePair<string, OwnerSummary.Counts> owner in OwnerSummary.Count(
@@ -335,7 +334,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             {
                 LibraryState.Fault(
                     $"the item database already holds {occupiedItems.Count} definition(s) inside " +
-                    $"{32768}-{39999} (first id {occupiedItems[0]})");
+                    $"{Numbering.ItemFirst}-{Numbering.ItemEndExclusive - 1} (first id {occupiedItems[0]})");
                 return false;
             }
 
@@ -345,7 +344,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             {
                 LibraryState.Fault(
                     $"the enchantment database already holds {occupiedEnchantments.Count} definition(s) inside " +
-                    $"the window {windowStart}-{499} (first id {occupiedEnchantments[0]})");
+                    $"the window {windowStart}-{Numbering.EnchantmentEndExclusive - 1} (first id {occupiedEnchantments[0]})");
                 return false;
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Branedor.Sulfur.ContentLib.Registry;
 
 namespace Branedor.Sulfur.ContentLib.Bootstrap
 {
@@ -39,12 +40,12 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
 
         internal static List<int> OccupiedItemIds<T>(IList<T> rawItemList) where T : class
         {
-            return OccupiedIds(rawItemList, 32768, 40000);
+            return OccupiedIds(rawItemList, Numbering.ItemFirst, Numbering.ItemEndExclusive);
         }
 
         internal static List<int> OccupiedEnchantmentIds<T>(IList<T> rawEnchantmentList, int windowStart) where T : class
         {
-            return OccupiedIds(rawEnchantmentList, windowStart, 500);
+            return OccupiedIds(rawEnchantmentList, windowStart, Numbering.EnchantmentEndExclusive);
         }
 
         /// <summary>

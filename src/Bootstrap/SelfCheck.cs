@@ -55,7 +55,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
 
             // Vanilla items sit at ids 1 to 32767. Because the range starts at 1, CheckListed
             // probes only its first and last ids.
-            int vanillaItems = CheckListed(itemList, 1, 32768,
+            int vanillaItems = CheckListed(itemList, 1, Numbering.ItemFirst,
                 id => AssetAccess.GetAsset(new ItemId((ushort)id)), "vanilla item", problems);
             int vanillaEnchantments = CheckListed(enchantmentList, 1, tables.EnchantmentWindowStart,
                 id => AssetAccess.GetAsset(new EnchantmentId((ushort)id)), "vanilla enchantment", problems);
@@ -118,14 +118,14 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             // A raw-list entry with an id in 32768 to 39999 is a definition that carries an id
             // from the library's item range.
             List<int> strayItems = IntegrityScan.ListedIdsInRange(itemList, d => d.id.value,
-                32768, 40000);
+                Numbering.ItemFirst, Numbering.ItemEndExclusive);
             if (strayItems.Count > 0)
             {
                 problems.Add(strayItems.Count + " listed item definition(s) carry an id inside the item range"
                     + " (first at list id " + strayItems[0] + ")");
             }
             List<int> strayEnchantments = IntegrityScan.ListedIdsInRange(enchantmentList, d => d.id.value,
-                tables.EnchantmentWindowStart, 500);
+                tables.EnchantmentWindowStart, Numbering.EnchantmentEndExclusive);
             if (strayEnchantments.Count > 0)
             {
                 problems.Add(strayEnchantments.Count + " listed enchantment(s) carry an id inside the window"
@@ -157,9 +157,9 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             int beyond = 0;
             List<string> beyondProblems = new List<string>();
             // ushort.MaxValue + 1 as the exclusive end includes id 65535.
-            beyond += CheckListed(itemList, 40000, ushort.MaxValue + 1,
+            beyond += CheckListed(itemList, Numbering.ItemEndExclusive, ushort.MaxValue + 1,
                 id => AssetAccess.GetAsset(new ItemId((ushort)id)), "item above the library range", beyondProblems);
-            beyond += CheckListed(enchantmentList, 500,
+            beyond += CheckListed(enchantmentList, Numbering.EnchantmentEndExclusive,
                 ushort.MaxValue + 1, id => AssetAccess.GetAsset(new EnchantmentId((ushort)id)),
                 "enchantment above the library window", beyondProblems);
             string passedSummary = "vanilla probes " + vanillaItems + " item(s) and " + vanillaEnchantments
@@ -218,7 +218,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         private static int FirstUnassignedItemNumber(ContentTables tables)
         {
             // The library's item range is 32768 to 39999.
-            for (int value = 32768; value < 40000; value++)
+            for (int value = Numbering.ItemFirst; value < Numbering.ItemEndExclusive; value++)
             {
                 if (!tables.LiveItemKeys.ContainsKey((ushort)value))
                 {

@@ -76,7 +76,7 @@ namespace Branedor.Sulfur.ContentLib.Integration
                 new Func<string>(Registry.ContentDigest.Current),
                 new SULFURTogether.Api.SessionIdClaim[]
                 {
-                    SULFURTogether.Api.SessionIdClaim.Items((ushort)32768, (ushort)39999)
+                    SULFURTogether.Api.SessionIdClaim.Items(Registry.Numbering.ItemFirst, Registry.Numbering.ItemEndExclusive - 1)
                 });
         }
     }

@@ -85,7 +85,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
                     return SavedMap.Invalid("two records name keys that differ only by case ('" + key + "')");
 
                 if (!Numbering.IsItemNumber(record.Value))
-                    return SavedMap.Invalid($"record '{record.Key}' holds {record.Value}, outside 32768-39999");
+                    return SavedMap.Invalid($"record '{record.Key}' holds {record.Value}, outside {Numbering.ItemFirst}-{Numbering.ItemEndExclusive - 1}");
 
                 var number = (ushort)record.Value;
                 if (numbers.TryGetValue(number, out string? existing))
