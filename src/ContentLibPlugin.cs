@@ -17,7 +17,7 @@ namespace Branedor.Sulfur.ContentLib
     /// <c>Awake()</c>. Optional dependency: SULFUR Together.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("com.branedor.sulfur.together", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(KnownMods.SulfurTogetherGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class ContentLibPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "branedor.sulfur.contentlib";

@@ -28,7 +28,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             {
                 string kind = kindOwner.Key;
                 string owner = kindOwner.Value;
-                if (owner == "branedor.sulfur.contentlib")
+                if (owner == ContentLibPlugin.PluginGuid)
                 {
                     continue;
                 }
@@ -36,7 +36,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                 if (kind == "prefix")
                 {
                     // A prefix from this owner is expected and is not reported.
-                    if (owner != "com.customitemframework")
+                    if (owner != KnownMods.CustomItemFrameworkHarmonyId)
                     {
                         warnings.Add(
                             $"'{owner}' has a prefix on {method}; inside the library's range its result is replaced by the library's");
@@ -72,7 +72,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             bool prefixFound = false;
             foreach (Patch prefix in patches.Prefixes)
             {
-                prefixFound |= prefix.owner == "branedor.sulfur.contentlib";
+                prefixFound |= prefix.owner == ContentLibPlugin.PluginGuid;
             }
 
             if (!prefixFound)

@@ -17,7 +17,7 @@ namespace Branedor.Sulfur.ContentLib.Integration
         {
             // This check comes first, so without the mod the SULFUR Together types are never
             // touched.
-            if (!Chainloader.PluginInfos.ContainsKey("com.branedor.sulfur.together"))
+            if (!Chainloader.PluginInfos.ContainsKey(KnownMods.SulfurTogetherGuid))
             {
                 LibraryLog.Source.LogInfo("SULFUR Together is not loaded; no co-op session requirement to register.");
                 return;
@@ -70,9 +70,9 @@ namespace Branedor.Sulfur.ContentLib.Integration
             // The digest is passed as a delegate, not a string, so it is computed whenever SULFUR
             // Together invokes it, not once here.
             return SULFURTogether.Api.NetSessionRequirements.Register(
-                "branedor.sulfur.contentlib",
+                ContentLibPlugin.PluginGuid,
                 SULFURTogether.Api.SessionRequirementTier.Required,
-                "SULFUR Content Lib",
+                ContentLibPlugin.PluginName,
                 new Func<string>(Registry.ContentDigest.Current),
                 new SULFURTogether.Api.SessionIdClaim[]
                 {

@@ -57,7 +57,7 @@ namespace Branedor.Sulfur.ContentLib.Patches
         /// here.
         /// </summary>
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.customitemframework")]
+        [HarmonyAfter(KnownMods.CustomItemFrameworkHarmonyId)]
         private static bool Prefix(ItemId id, ref ItemDefinition __result)
         {
             ItemDefinition definition;
@@ -99,7 +99,7 @@ namespace Branedor.Sulfur.ContentLib.Patches
         }
 
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("com.customitemframework")]
+        [HarmonyAfter(KnownMods.CustomItemFrameworkHarmonyId)]
         private static bool Prefix(EnchantmentId id, ref EnchantmentDefinition __result)
         {
             EnchantmentDefinition definition;

@@ -59,7 +59,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
                 {
                     // This exact key, compared ordinally, is also the one StashRestore reads back
                     // on load.
-                    if (string.Equals(location.Key, "contentlib|quarantine", StringComparison.Ordinal))
+                    if (string.Equals(location.Key, QuarantineFormat.StashKey, StringComparison.Ordinal))
                     {
                         quarantineHolder = location.Value;
                         continue;
@@ -104,7 +104,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
                 // An existing quarantine list is appended to, so entries parked by an earlier save
                 // are kept; a section whose list is null is replaced.
                 if (quarantineHolder?.list != null) quarantineHolder.list.AddRange(plan.NewQuarantine);
-                else state.STASH["contentlib|quarantine"] = new SerializableList<InventoryData>(plan.NewQuarantine);
+                else state.STASH[QuarantineFormat.StashKey] = new SerializableList<InventoryData>(plan.NewQuarantine);
             }
 
             // The save's map is raised to the live numbering so the whole state carries the

@@ -54,7 +54,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
                 return;
             }
 
-            if (!state.STASH.TryGetValue("contentlib|quarantine", out SerializableList<InventoryData> holder) ||
+            if (!state.STASH.TryGetValue(QuarantineFormat.StashKey, out SerializableList<InventoryData> holder) ||
                 holder?.list == null)
             {
                 return;
