@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Branedor.Sulfur.ContentLib.Registry;
 using Branedor.Sulfur.ContentLib.Texts;
@@ -16,7 +17,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         internal static void RunOnce()
         {
             DeclarationSet declarations = LibraryState.Declarations;
-            Action<System.Collections.Generic.Dictionary<string, RecipeData>> logSummary = null;
+            Action<Dictionary<string, RecipeData>> logSummary = null;
             if (!declarations.TryBeginBootstrap())
             {
                 return; // already ran
@@ -64,7 +65,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         /// Everything that must follow the seal. Each step catches its own exceptions, so a
         /// failing step does not skip the ones after it.
         /// </summary>
-        private static void AfterSeal(DeclarationSet declarations, Action<System.Collections.Generic.Dictionary<string, RecipeData>> logSummary)
+        private static void AfterSeal(DeclarationSet declarations, Action<Dictionary<string, RecipeData>> logSummary)
         {
             try
             {
@@ -76,7 +77,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             }
 
             // BuildRecipes catches its own exceptions and returns an empty dictionary on failure.
-            System.Collections.Generic.Dictionary<string, RecipeData> recipes = BuildRecipes(declarations);
+            Dictionary<string, RecipeData> recipes = BuildRecipes(declarations);
             try
             {
                 logSummary?.Invoke(recipes);
@@ -98,7 +99,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         }
 
         /// <summary>Number, instantiate and publish items and enchantments; returns the summary logger.</summary>
-        private static Action<System.Collections.Generic.Dictionary<string, RecipeData>> Build(DeclarationSet declarations)
+        private static Action<Dictionary<string, RecipeData>> Build(DeclarationSet declarations)
         {
             AsyncAssetLoading loading = StaticInstance<AsyncAssetLoading>.Instance;
             // Assumes the loader singleton and its databases exist; a null here throws into
@@ -106,8 +107,8 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             ItemDatabase itemDatabase = loading.itemDatabase;
             EnchantmentDatabase enchantmentDatabase = loading.enchantmentDatabase;
 
-            System.Collections.Generic.Dictionary<string, ushort> itemNumbers =
-                Numbering.NumberItems(declarations.Items.Select(d => d.Key), out System.Collections.Generic.List<string> itemIdsSkipped);
+            Dictionary<string, ushort> itemNumbers =
+                Numbering.NumberItems(declarations.Items.Select(d => d.Key), out List<string> itemIdsSkipped);
             foreach (string key in itemIdsSkipped)
             {
                 LibraryLog.Source.LogError($"Item '{key}' was not built: all {Numbering.ItemCapacity} item numbers are taken.");
@@ -136,7 +137,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             }
 
             int enchantmentCount = enchantmentKeys.Count;
-            System.Collections.Generic.Dictionary<string, ushort> enchantmentNumbers =
+            Dictionary<string, ushort> enchantmentNumbers =
                 Numbering.NumberEnchantments(enchantmentKeys);
             var tables = new ContentTables(enchantmentCount);
 
@@ -146,8 +147,8 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                 return null;
             }
 
-            var usedInstances = new System.Collections.Generic.HashSet<int>();
-            var linkedItems = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+            var usedInstances = new HashSet<int>();
+            var linkedItems = new HashSet<string>(StringComparer.Ordinal);
             int failedItems = 0;
             int failedEnchantments = 0;
 
@@ -230,7 +231,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         }
 
         private static void LogSummary(DeclarationSet declarations, ContentTables tables,
-            System.Collections.Generic.Dictionary<string, RecipeData> recipes, int failedItems, int failedEnchantments, int enchantmentCount)
+            Dictionary<string, RecipeData> recipes, int failedItems, int failedEnchantments, int enchantmentCount)
         {
             // Declared recipes minus built ones, covering both builder rejects and a failed recipe
             // build.
@@ -244,7 +245,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                     ? $"enchantment window {tables.EnchantmentWindowStart}-{Numbering.EnchantmentEndExclusive - 1}."
                     : "no enchantment window."));
 
-            foreach (System.Collections.Generic.KeyValuePair<string, OwnerSummary.Counts> owner in OwnerSummary.Count(
+            foreach (KeyValuePair<string, OwnerSummary.Counts> owner in OwnerSummary.Count(
                          declarations.Items.Select(d => d.Key),
                          tables.ItemsByKey.ContainsKey,
                          declarations.Enchantments.Select(d => d.Key),
@@ -257,9 +258,9 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         }
 
         /// <summary>Builds and publishes the sealed recipe declarations; returns what was built.</summary>
-        private static System.Collections.Generic.Dictionary<string, RecipeData> BuildRecipes(DeclarationSet declarations)
+        private static Dictionary<string, RecipeData> BuildRecipes(DeclarationSet declarations)
         {
-            var built = new System.Collections.Generic.Dictionary<string, RecipeData>();
+            var built = new Dictionary<string, RecipeData>();
 
             // Without published content tables there is nothing to build recipes from.
             if (LibraryState.Tables == null)
@@ -269,12 +270,12 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
 
             try
             {
-                System.Collections.Generic.Dictionary<string, RecipeData> all =
+                Dictionary<string, RecipeData> all =
                     RecipeBuilder.Build(declarations);
 
                 // Recipes declared as known from the start. The declarations' collection is
                 // sealed, so safe to iterate.
-                var knownKeys = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+                var knownKeys = new HashSet<string>(StringComparer.Ordinal);
                 foreach (RecipeDeclaration declaration in declarations.Recipes)
                 {
                     // Only recipes that were actually built can be marked known.
@@ -326,7 +327,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
         /// <summary>Confirms both reserved ranges are empty before continuing; faults on a clash.</summary>
         private static bool RangesAreFree(ItemDatabase itemDatabase, EnchantmentDatabase enchantmentDatabase, int windowStart)
         {
-            System.Collections.Generic.List<int> occupiedItems =
+            List<int> occupiedItems =
                 IntegrityScan.OccupiedItemIds(itemDatabase.GetRawList());
             // Any entry in the item range faults the library, since new items would overwrite
             // those slots.
@@ -338,7 +339,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
                 return false;
             }
 
-            System.Collections.Generic.List<int> occupiedEnchantments =
+            List<int> occupiedEnchantments =
                 IntegrityScan.OccupiedEnchantmentIds(enchantmentDatabase.GetRawList(), windowStart);
             if (occupiedEnchantments.Count > 0)
             {
@@ -366,7 +367,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             }
         }
 
-        private static bool Accept(string key, UnityEngine.ScriptableObject definition, bool isVanillaAsset, System.Collections.Generic.HashSet<int> usedInstances)
+        private static bool Accept(string key, UnityEngine.ScriptableObject definition, bool isVanillaAsset, HashSet<int> usedInstances)
         {
             // Null is checked first, because the later checks read the instance.
             if (definition == null)
@@ -392,9 +393,9 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             return true;
         }
 
-        private static void ClearUnlinkedEnchantments(ContentTables tables, System.Collections.Generic.HashSet<string> linkedItems)
+        private static void ClearUnlinkedEnchantments(ContentTables tables, HashSet<string> linkedItems)
         {
-            foreach (System.Collections.Generic.KeyValuePair<string, ItemDefinition> entry in tables.ItemsByKey)
+            foreach (KeyValuePair<string, ItemDefinition> entry in tables.ItemsByKey)
             {
                 // Items linked by a built enchantment, and items with no valid id, are left as
                 // they are.

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.DataStorage;
+using PerfectRandom.Sulfur.Core.DevTools;
 using PerfectRandom.Sulfur.Core.Items;
+using PerfectRandom.Sulfur.Core.Units;
 using Branedor.Sulfur.ContentLib.Registry;
 using UnityEngine;
 
@@ -135,9 +138,9 @@ namespace Branedor.Sulfur.ContentLib.Patches
         {
             try
             {
-                MethodInfo populate = AccessTools.Method(typeof(PerfectRandom.Sulfur.Core.DevTools.DevToolsManager),
+                MethodInfo populate = AccessTools.Method(typeof(DevToolsManager),
                     "PopulateSpawnMenuItems");
-                FieldInfo listsField = AccessTools.Field(typeof(PerfectRandom.Sulfur.Core.DevTools.DevToolsManager),
+                FieldInfo listsField = AccessTools.Field(typeof(DevToolsManager),
                     "itemListsByCategory");
                 // The field's exact type is checked so the cast in Prefix cannot fail. Patching by
                 // hand here, not by attribute, turns a changed menu into a warning instead of a
@@ -159,7 +162,7 @@ namespace Branedor.Sulfur.ContentLib.Patches
         /// This runs before the game fills the menu, so the category is already in place when the
         /// menu is built.
         /// </summary>
-        private static void Prefix(PerfectRandom.Sulfur.Core.DevTools.DevToolsManager __instance)
+        private static void Prefix(DevToolsManager __instance)
         {
             try
             {
@@ -340,7 +343,7 @@ namespace Branedor.Sulfur.ContentLib.Patches
         {
             try
             {
-                MethodInfo getter = AccessTools.PropertyGetter(typeof(PerfectRandom.Sulfur.Core.Units.ShopKeeper), "VendorTableWithExpansions");
+                MethodInfo getter = AccessTools.PropertyGetter(typeof(ShopKeeper), "VendorTableWithExpansions");
                 if (getter == null || getter.ReturnType != typeof(VendorTable))
                 {
                     LibraryLog.Source.LogWarning("Content mods' shop entries are not available: the vendor's stock table was not found.");
@@ -351,7 +354,7 @@ namespace Branedor.Sulfur.ContentLib.Patches
             catch (Exception e) { LibraryLog.Source.LogWarning("Content mods' shop entries are not available: " + e.Message); }
         }
 
-        private static void Postfix(PerfectRandom.Sulfur.Core.Units.ShopKeeper __instance, VendorTable __result)
+        private static void Postfix(ShopKeeper __instance, VendorTable __result)
         {
             try
             {
@@ -392,7 +395,7 @@ namespace Branedor.Sulfur.ContentLib.Patches
         {
             try
             {
-                MethodInfo target = AccessTools.Method(typeof(PerfectRandom.Sulfur.Core.DataStorage.PlayerProgress), "IsRecipeLearned",
+                MethodInfo target = AccessTools.Method(typeof(PlayerProgress), "IsRecipeLearned",
                     new Type[] { typeof(string) });
                 // If the method is missing or has changed, nothing is patched and Installed stays
                 // false, without a warning.
