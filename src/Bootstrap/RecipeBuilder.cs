@@ -152,8 +152,7 @@ namespace Branedor.Sulfur.ContentLib.Bootstrap
             // A later one with the same signature replaces the name stored for an earlier one.
             foreach (RecipeData data in existing)
             {
-                RecipeId stored = data.id;
-                if (stored.IsValid && data.canBeCrafted && data.itemsNeeded != null
+                if (data.id.IsValid && data.canBeCrafted && data.itemsNeeded != null
                     && data.itemsNeeded.Count > 0)
                 {
                     recipeByIngredients[RecipeRules.Signature(data)] = data.name;

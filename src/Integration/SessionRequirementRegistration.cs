@@ -73,7 +73,7 @@ namespace Branedor.Sulfur.ContentLib.Integration
                 ContentLibPlugin.PluginGuid,
                 SULFURTogether.Api.SessionRequirementTier.Required,
                 ContentLibPlugin.PluginName,
-                new Func<string>(Registry.ContentDigest.Current),
+                Registry.ContentDigest.Current,
                 new SULFURTogether.Api.SessionIdClaim[]
                 {
                     SULFURTogether.Api.SessionIdClaim.Items(Registry.Numbering.ItemFirst, Registry.Numbering.ItemEndExclusive - 1)

@@ -61,8 +61,8 @@ namespace Branedor.Sulfur.ContentLib.Registry
                 }
             }
             StringBuilder digest = new StringBuilder(
-                ContentDigest.VersionPrefix, ContentDigest.VersionPrefix.Length + 2 * ContentDigest.HashBytesKept);
-            for (int b = 0; b < ContentDigest.HashBytesKept; b++)
+                VersionPrefix, VersionPrefix.Length + 2 * HashBytesKept);
+            for (int b = 0; b < HashBytesKept; b++)
             {
                 // The high nibble is written before the low one, so byte 0x3A prints as "3a".
                 digest.Append("0123456789abcdef"[hash[b] >> 4]).Append("0123456789abcdef"[hash[b] & 0xF]);
@@ -76,10 +76,7 @@ namespace Branedor.Sulfur.ContentLib.Registry
         /// </summary>
         internal static string For(RegistryPhase phase, bool isFaulted, ContentTables tables)
         {
-            return For(phase, isFaulted, tables, delegate (ContentTables sealedTables)
-            {
-                return Hash(sealedTables);
-            });
+            return For(phase, isFaulted, tables, Hash);
         }
 
         private static string Hash(ContentTables tables)
@@ -90,10 +87,7 @@ namespace Branedor.Sulfur.ContentLib.Registry
         // The digest of the library's current tables, computed once per table set.
         internal static string Current()
         {
-            return For(LibraryState.Declarations.Phase, LibraryState.IsFaulted, LibraryState.Tables, delegate (ContentTables sealedTables)
-            {
-                return ComputeOnce(sealedTables);
-            });
+            return For(LibraryState.Declarations.Phase, LibraryState.IsFaulted, LibraryState.Tables, ComputeOnce);
         }
 
         // The gate's refusals, then the hash. The faulted check precedes the phase check.

@@ -24,7 +24,7 @@ namespace Branedor.Sulfur.ContentLib.Registry
                 // The number is written as invariant decimal, so the entry for number 32768 reads
                 // "key=32768\n".
                 text.Append(pair.Key).Append('=')
-                    .Append(((uint)pair.Value).ToString(CultureInfo.InvariantCulture)).Append('\n');
+                    .Append(pair.Value.ToString(CultureInfo.InvariantCulture)).Append('\n');
             }
             return Encoding.UTF8.GetBytes(text.ToString());
         }

@@ -121,7 +121,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
                 _state = state;
                 _insured = insured;
                 _stash = stash;
-                HadHold = stash != null && stash.TryGetValue(StashKey, out SerializableList<InventoryData>? original);
+                HadHold = stash != null && stash.TryGetValue(StashKey, out _);
                 OriginalHold = HadHold ? stash![StashKey] : null;
             }
 

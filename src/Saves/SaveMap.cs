@@ -102,7 +102,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
 
             // Recomputed from the item records as read, which is the same set of pairs Stamp
             // hashes from the live map.
-            int expected = SaveMap.Checksum(pairs);
+            int expected = Checksum(pairs);
             if (checksum.Value != expected)
                 return SavedMap.Invalid($"the checksum is {checksum.Value}, the records give {expected}");
 
@@ -133,11 +133,11 @@ namespace Branedor.Sulfur.ContentLib.Saves
             // Each key gets one record. For example, key K at 32768 is stored as
             // "contentlib|v1|item|K" with the value 32768.
             foreach (KeyValuePair<string, ushort> entry in liveNumbers)
-                records[SaveMap.ItemRecordPrefix + entry.Key] = entry.Value;
+                records[ItemRecordPrefix + entry.Key] = entry.Value;
 
             // The checksum is written over the same pairs just stamped, so Read accepts this map
             // in a later session.
-            records[SaveMap.ChecksumRecord] = SaveMap.Checksum(liveNumbers);
+            records[ChecksumRecord] = Checksum(liveNumbers);
         }
 
         /// <summary>The FNV-1a checksum over the entries' map text.</summary>

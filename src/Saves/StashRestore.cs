@@ -48,7 +48,7 @@ namespace Branedor.Sulfur.ContentLib.Saves
             if (tables == null || LibraryState.IsFaulted || state?.STASH == null) return;
 
             // Only a state the normalizer has finished with is restored from.
-            if (!SaveStateTracker.TryGet(state, out SaveStateStatus status, out string statusKey) ||
+            if (!SaveStateTracker.TryGet(state, out SaveStateStatus status, out _) ||
                 status != SaveStateStatus.Normalized)
             {
                 return;
