@@ -47,12 +47,12 @@ namespace Branedor.Sulfur.ContentLib
             List<string> languages;
             // The key filter keeps only item and enchantment keys. Problems found in the files
             // come back through the callback and are logged as warnings.
-            Dictionary<string, Dictionary<string, string>> libraries = LangFiles.Read(directory,
+            Dictionary<string, Dictionary<string, string>> textsByLanguage = LangFiles.Read(directory,
                 TextStore.IsContentFileKey,
                 problem => LibraryLog.Source.LogWarning($"Texts of '{owner}': {problem}."),
                 out languages);
             int count = 0;
-            foreach (KeyValuePair<string, Dictionary<string, string>> language in libraries)
+            foreach (KeyValuePair<string, Dictionary<string, string>> language in textsByLanguage)
             {
                 LibraryState.Texts.MergeFile(owner, language.Key, language.Value);
                 // Counts texts across all languages: one key given in three language files adds 3.
@@ -61,7 +61,7 @@ namespace Branedor.Sulfur.ContentLib
             if (count == 0)
                 LibraryLog.Source.LogWarning($"Texts of '{owner}': no 'item.*' or 'enchantment.*' entry in any <language code>.json in or next to '{directory}'.");
             else
-                LibraryLog.Source.LogInfo($"Texts of '{owner}': {count} text(s) in {libraries.Count} language(s) from '{string.Join("', '", languages.ToArray())}'.");
+                LibraryLog.Source.LogInfo($"Texts of '{owner}': {count} text(s) in {textsByLanguage.Count} language(s) from '{string.Join("', '", languages.ToArray())}'.");
             // Announced after every language is merged. True here marks a file load, while the
             // single-text setters below pass false.
             ContentTextPublisher.TextsChanged(true);

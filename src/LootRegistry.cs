@@ -305,27 +305,27 @@ namespace Branedor.Sulfur.ContentLib
                 try
                 {
                     // Recipe page requests are registered by the region table's name.
-                    string meltGroup = RegionTableName(request.Table);
-                    if (meltGroup != null)
+                    string regionTable = RegionTableName(request.Table);
+                    if (regionTable != null)
                     {
-                        ItemDefinition groupDefinition;
+                        ItemDefinition pageItem;
                         // Recipe page entries need no LootSettings table, only the built item.
-                        if (!ContentManifest.TryGetItem(request.Key, out groupDefinition))
+                        if (!ContentManifest.TryGetItem(request.Key, out pageItem))
                         {
                             LibraryLog.Source.LogWarning(
                                 "Loot entry for '" + request.Key + "' was not added: the item was not built.");
                             continue;
                         }
                         List<ConditionalEntry> list;
-                        if (!ByTableName.TryGetValue(meltGroup, out list))
+                        if (!ByTableName.TryGetValue(regionTable, out list))
                         {
                             list = new List<ConditionalEntry>();
-                            ByTableName[meltGroup] = list;
+                            ByTableName[regionTable] = list;
                         }
                         list.Add(new ConditionalEntry
                         {
                             Key = request.Key,
-                            Item = groupDefinition,
+                            Item = pageItem,
                             Weight = request.Weight,
                             When = request.When,
                             Where = TableLabel(request.Table)

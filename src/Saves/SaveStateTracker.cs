@@ -4,7 +4,7 @@ using PerfectRandom.Sulfur.Core;
 namespace Branedor.Sulfur.ContentLib.Saves
 {
     /// <summary>
-    /// What the bridge decided about each save instance, keyed by object identity, independent of
+    /// What the library decided about each save instance, keyed by object identity, independent of
     /// the game's own <c>loadResult</c> field and of <c>Equals</c>.
     /// </summary>
     internal static class SaveStateTracker
